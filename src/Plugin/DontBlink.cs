@@ -122,7 +122,7 @@ namespace DontBlink
         [HarmonyPrefix]
         private static bool HasLineOfSightToPositionPatch(ref bool __result)
         {
-            if (blink_in_duration_buffer + blink_out_duration_buffer > 0f)
+            if (blink_in_duration_buffer > 0f || blink_out_duration_buffer > 0f)
             {
                 __result = false;
                 return false;
