@@ -50,7 +50,7 @@ namespace UnityEngine
     {
         private readonly List<Transform> children = new List<Transform>();
 
-        public Transform parent;
+        private Transform parent;
         public Vector3 position;
 
         public void SetParent(Transform parent, bool worldPositionStays)
