@@ -49,12 +49,12 @@ public static class Program
         }
     }
 
-    public static BaseUnityPlugin LoadPlugin()
+    public static void LoadPlugin()
     {
         Type type = Assembly.Load("DontBlink").GetTypes().First(candidate => candidate.IsDefined(typeof(BepInPlugin)));
         BepInPlugin plugin = type.GetCustomAttribute<BepInPlugin>();
         Console.WriteLine("Loading [" + plugin.Name + " " + plugin.Version + "]");
-        return (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(type);
+        new GameObject("BepInEx_Manager").AddComponent(type);
     }
 
     public static PlayerControllerB BuildScene()
