@@ -133,6 +133,7 @@ public class DontBlinkTests
 
         RunUntil(() => screen.fadeAlpha == 0f);
         Assert.False(player.HasLineOfSightToPosition(ahead));
+        Assert.True(new GameObject("Other").AddComponent<PlayerControllerB>().HasLineOfSightToPosition(ahead));
         RunUntil(() => screen.fadeAlpha == 1f);
         Assert.False(player.HasLineOfSightToPosition(ahead));
 

@@ -120,9 +120,10 @@ namespace DontBlink
 
         [HarmonyPatch("HasLineOfSightToPosition")]
         [HarmonyPrefix]
-        private static bool HasLineOfSightToPositionPatch(ref bool __result)
+        private static bool HasLineOfSightToPositionPatch(ref PlayerControllerB __instance, ref bool __result)
         {
-            if (blink_in_duration_buffer > 0f || blink_out_duration_buffer > 0f)
+            if ((blink_in_duration_buffer > 0f || blink_out_duration_buffer > 0f) &&
+                __instance == GameNetworkManager.Instance.localPlayerController)
             {
                 __result = false;
                 return false;
