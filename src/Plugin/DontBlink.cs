@@ -132,11 +132,11 @@ namespace DontBlink
             return true;
         }
         
-        private static void Blink(ref PlayerControllerB __instance, bool forced = false)
+        private static void Blink(ref PlayerControllerB player, bool forced = false)
         {
             blinking_out_state = false;
 
-            float progression = __instance.insanityLevel / __instance.maxInsanityLevel;
+            float progression = player.insanityLevel / player.maxInsanityLevel;
 
             float duration =
                 UnityEngine.Random.Range(Mathf.Lerp(ConfigSettings.blink_duration_calm_min.Value,
